@@ -75,9 +75,10 @@ public class HeldItemPatch : IScriptMod
             }
 
             string? param = null;
-            // Takes the first identifier among the six tokens after the name as the parameter: for
-            // func f(item):, those tokens begin with ( and then item, so param becomes item.
-            for (var j = i + 2; j < source.Count && j < i + 8; j++)
+            // Takes the first identifier among the six tokens after the name, before the first ), as
+            // the parameter: for func f(item):, those tokens begin with ( and then item, so param
+            // becomes item; for func f():, the scan stops at ) and param stays null.
+            for (var j = i + 2; j < source.Count && j < i + 8 && source[j].Type != TokenType.ParenthesisClose; j++)
             {
                 if (source[j] is IdentifierToken identifier)
                 {

@@ -68,10 +68,11 @@ public class PatchTests
         AssertLogged(events, LogEventLevel.Information, "[ItemForge] patched");
     }
 
-    // No target, or a one-line function.
+    // No target, a one-line function, or a held item update without a parameter.
     [Theory]
     [InlineData(WirePath, "func send(action, params):\n\tpass\n")]
     [InlineData(WirePath, "func _send_actor_action(action, params): pass\n")]
+    [InlineData(PlayerPath, "func _update_held_item():\n\tvar held = 1\n")]
     public void LeavesTheScriptUnchangedAndWarnsWhenTheTargetCannotBePatched(string path, string script)
     {
         var (output, events) = Load(path, script);
