@@ -111,7 +111,8 @@ public class ModLoader : IModInterface
                 }
                 else
                 {
-                    var symbol = Array.Find(Texts, t => line[i..].StartsWith(t.Text, StringComparison.Ordinal));
+                    var rest = line[i..];
+                    var symbol = Array.Find(Texts, t => rest.StartsWith(t.Text, StringComparison.Ordinal));
                     if (symbol.Text == null)
                     {
                         throw new FormatException($"unexpected '{c}' in: {line}");
